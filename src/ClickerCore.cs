@@ -5,6 +5,8 @@ using System.Web.Script.Serialization;
 
 namespace PptWinAgent
 {
+    public enum ClickerAction { None, Next, Prev, BlackToggle, IgnoredControl }
+
     public static class ClickerKeyMap
     {
         private const int VK_PRIOR = 0x21; // PageUp
@@ -102,7 +104,7 @@ namespace PptWinAgent
         /// Writes one JSON object per stdout line. The id key is left out when correlationId is
         /// null or empty, and a null payload becomes {}.
         /// </summary>
-        public static void WriteEvent(string eventName, object payload, string correlationId)
+        public static void WriteEvent(string eventName, object payload, string correlationId = null)
         {
             var packet = new Dictionary<string, object>();
             packet["v"] = 1;

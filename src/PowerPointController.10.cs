@@ -7,9 +7,6 @@ namespace PptWinAgent
 {
     public sealed partial class PowerPointController : IDisposable
     {
-        // PpSlideShowState.ppSlideShowDone
-        private const int PpSlideShowDone = 5;
-
         private void OnPollTick(object sender, EventArgs e)
         {
             if (!_isShowing || _showWindow == null)
@@ -123,7 +120,7 @@ namespace PptWinAgent
             }
         }
 
-        private void ReportCurrentSlideIfChanged(bool force)
+        private void ReportCurrentSlideIfChanged(bool force = false)
         {
             if (!_isShowing || _showWindow == null)
             {

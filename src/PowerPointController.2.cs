@@ -11,6 +11,13 @@ namespace PptWinAgent
 {
     public sealed partial class PowerPointController : IDisposable
     {
+        private static readonly HashSet<string> VideoMediaExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ".mp4", ".mov", ".m4v", ".mkv", ".flv", ".webm", ".wmv", ".avi", ".mpg", ".mpeg"
+        };
+
+        private static readonly Regex TypefaceRegex = new Regex("typeface=\"([^\"]*)\"", RegexOptions.Compiled);
+
         /// <summary>
         /// Returns null for non-video entries and for videos with nothing to flag. Otherwise it
         /// returns a warning holding file, ext, codec, level, advice and sizeBytes.

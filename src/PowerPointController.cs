@@ -14,7 +14,7 @@ namespace PptWinAgent
     public sealed partial class PowerPointController : IDisposable
     {
         private dynamic _pptApp;
-        private object _currentPres;
+        private dynamic _currentPres;
         private dynamic _showWindow;
         private object _preloadedPres;
         private string _preloadedPath;
@@ -150,7 +150,7 @@ namespace PptWinAgent
         public Dictionary<string, object> Preflight()
         {
             var info = new Dictionary<string, object>();
-            var pptType = Type.GetTypeFromProgID("PowerPoint.Application");
+            var pptType = GetPowerPointType();
             bool comAvailable = (pptType != null);
             bool wpsDetected = SystemGuard.IsWpsPresentationInstalled();
             string officeVersion = SystemGuard.DetectOfficeVersionFromRegistry();
@@ -220,6 +220,25 @@ namespace PptWinAgent
             return null;
         }
 
+        /// <summary>
+        /// Mono has no COM activation, so there the type comes from an assembly named PowerPoint
+        /// on the probing path; null when neither is found.
+        /// </summary>
+        private static Type GetPowerPointType()
+        {
+            try { return Type.GetTypeFromProgID("PowerPoint.Application"); }
+            catch (NotImplementedException) { return Type.GetType("PowerPoint.Application, PowerPoint"); }
+        }
+
+        public void Dispose()
+        {
+            StopShowInternal(null, false);
+            CloseAndReleasePresentation(ref _preloadedPres);
+            _preloadedPath = null;
+            ReleaseComQuietly(ref _pptApp);
+            _pollTimer.Dispose();
+        }
+
         private void EnsureApp()
         {
             // A still-responsive instance is reused. A dead one is released first so a new
@@ -239,7 +258,7 @@ namespace PptWinAgent
                 }
             }
 
-            var pptType = Type.GetTypeFromProgID("PowerPoint.Application");
+            var pptType = GetPowerPointType();
             if (pptType == null)
             {
                 _pptAliveCached = false;
