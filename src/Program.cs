@@ -13,10 +13,6 @@ namespace PptWinAgent
     /// </summary>
     public static class Program
     {
-        // Kept from the last OPEN_AND_SHOW or REATTACH_SHOW for the clicker keys.
-        internal static volatile bool BlockEsc;
-        internal static volatile bool EnableBlackKey;
-
         [STAThread]
         public static void Main(string[] args)
         {
@@ -28,6 +24,8 @@ namespace PptWinAgent
             var dispatcher = new StaDispatcher();
             var controller = new PowerPointController();
             var license = new LicenseGuard();
+            var clicker = new ClickerHook(controller, dispatcher);
+            clicker.Install();
 
             var reader = new Thread(() =>
             {
@@ -44,6 +42,7 @@ namespace PptWinAgent
 
             Application.Run();
 
+            clicker.Dispose();
             controller.Dispose();
             OleMessageFilter.Revoke();
         }
@@ -161,8 +160,8 @@ namespace PptWinAgent
 
         private static void KeepClickerOptions(Dictionary<string, object> p)
         {
-            BlockEsc = JsonCodec.GetBool(p, "blockEsc", false);
-            EnableBlackKey = JsonCodec.GetBool(p, "enableBlackKey", false);
+            ClickerHook.BlockEsc = JsonCodec.GetBool(p, "blockEsc", false);
+            ClickerHook.EnableBlackKey = JsonCodec.GetBool(p, "enableBlackKey", false);
         }
 
         private static IntPtr GetHandle(Dictionary<string, object> p, string key)

@@ -12,7 +12,8 @@ using Xunit;
 
 namespace PptWinAgent.Tests
 {
-    public sealed class PowerPointJobTests : IClassFixture<StageHost>
+    [Collection("Stage")]
+    public sealed class PowerPointJobTests
     {
         private readonly StageHost _host;
 

@@ -13,6 +13,12 @@ using Xunit;
 
 namespace PptWinAgent.Tests
 {
+    /// <summary>One UI thread for every class that drives a show.</summary>
+    [CollectionDefinition("Stage")]
+    public sealed class StageCollection : ICollectionFixture<StageHost>
+    {
+    }
+
     /// <summary>
     /// The agent's UI thread as Program sets it up (message loop, StaDispatcher, one controller),
     /// with the events it writes to stdout collected. Calls go to the controller behind the
@@ -23,6 +29,7 @@ namespace PptWinAgent.Tests
         private readonly BlockingCollection<Dictionary<string, object>> _events = new BlockingCollection<Dictionary<string, object>>();
         private readonly Thread _ui;
         private StaDispatcher _dispatcher;
+        private ClickerHook _clicker;
         public PowerPointController Controller;
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "stage-tests-" + Guid.NewGuid().ToString("N"));
         public readonly string Deck, LegacyDeck;
@@ -51,6 +58,24 @@ namespace PptWinAgent.Tests
                 soffice.StandardOutput.ReadToEnd();
                 soffice.WaitForExit();
             }
+        }
+
+        /// <summary>
+        /// Installs the program's clicker hook once, with the clicker stand-in reading the file
+        /// returned, and sets the key options as OPEN_AND_SHOW does.
+        /// </summary>
+        public string Clicker(bool blockEsc, bool enableBlackKey)
+        {
+            string keys = Path.Combine(Dir, "keys");
+            if (_clicker == null)
+            {
+                File.WriteAllText(keys, "");
+                Environment.SetEnvironmentVariable("WIN32_STANDIN_KEYBOARD", keys);
+                Assert.True(Run(c => (_clicker = new ClickerHook(c, _dispatcher)).Install()));
+            }
+            ClickerHook.BlockEsc = blockEsc;
+            ClickerHook.EnableBlackKey = enableBlackKey;
+            return keys;
         }
 
         public T Run<T>(Func<PowerPointController, T> call)
@@ -111,6 +136,7 @@ namespace PptWinAgent.Tests
         public void Dispose()
         {
             Run(c => c.ForceKill());
+            if (_clicker != null) Run(c => _clicker.Dispose());
             _dispatcher.Post(Application.ExitThread);
             _ui.Join(10000);
         }

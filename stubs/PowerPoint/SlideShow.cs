@@ -1,5 +1,6 @@
 // Part of the PowerPoint stand-in (see Application.cs): a running slide show, whose window is made
-// through the Windows API (the stand-in in stubs/win32 off Windows) with PowerPoint's class name.
+// through the Windows API (the stand-in in stubs/win32 off Windows) with PowerPoint's class name,
+// whose window procedure takes the keys of a slide show.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -20,12 +21,66 @@ namespace PowerPoint
         [DllImport("user32.dll")]
         private static extern bool DestroyWindow(IntPtr hWnd);
 
+        private delegate IntPtr WndProc(IntPtr hWnd, uint msg, UIntPtr wParam, IntPtr lParam);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WNDCLASSW
+        {
+            public uint style;
+            public WndProc lpfnWndProc;
+            public int cbClsExtra, cbWndExtra;
+            public IntPtr hInstance, hIcon, hCursor, hbrBackground;
+            public string lpszMenuName, lpszClassName;
+        }
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern ushort RegisterClassW(ref WNDCLASSW wc);
+
+        private const uint WM_KEYDOWN = 0x100;
+        private static readonly Dictionary<IntPtr, SlideShowWindow> Open = new Dictionary<IntPtr, SlideShowWindow>();
+        private static WndProc _classProc;
+
         internal SlideShowWindow(Presentation pres) : base(pres.S)
         {
             _pres = pres;
             _view = new SlideShowView(this, pres);
-            _hwnd = CreateWindowExW(0, "screenClass", "PowerPoint Slide Show", WS_VISIBLE, 0, 0, 1920, 1080,
-                IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            lock (Open)
+            {
+                if (_classProc == null)
+                {
+                    _classProc = OnMessage;
+                    var wc = new WNDCLASSW { lpfnWndProc = _classProc, lpszClassName = "screenClass" };
+                    RegisterClassW(ref wc);
+                }
+                _hwnd = CreateWindowExW(0, "screenClass", "PowerPoint Slide Show", WS_VISIBLE, 0, 0, 1920, 1080,
+                    IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                Open[_hwnd] = this;
+            }
+        }
+
+        /// <summary>The keys of PowerPoint's slide show: next, previous, end, and black screen.</summary>
+        private static IntPtr OnMessage(IntPtr hWnd, uint msg, UIntPtr wParam, IntPtr lParam)
+        {
+            SlideShowWindow window;
+            lock (Open)
+            {
+                if (msg != WM_KEYDOWN || !Open.TryGetValue(hWnd, out window)) return IntPtr.Zero;
+            }
+            try
+            {
+                switch ((int)wParam.ToUInt32())
+                {
+                    case 0x27: case 0x28: case 0x20: case 0x22: window._view.Next(); break;
+                    case 0x25: case 0x26: case 0x21: window._view.Previous(); break;
+                    case 0x1B: window._view.Exit(); break;
+                    case 0x42: case 0xBE: window._view.ToggleBlack(); break;
+                }
+            }
+            catch (COMException)
+            {
+                // The server has gone; its window answers nothing.
+            }
+            return IntPtr.Zero;
         }
 
         public int HWND => Call(() => (int)_hwnd.ToInt64());
@@ -38,8 +93,12 @@ namespace PowerPoint
         internal void Close()
         {
             _view.Done = true;
-            if (_hwnd != IntPtr.Zero) DestroyWindow(_hwnd);
-            _hwnd = IntPtr.Zero;
+            lock (Open)
+            {
+                if (_hwnd != IntPtr.Zero) DestroyWindow(_hwnd);
+                Open.Remove(_hwnd);
+                _hwnd = IntPtr.Zero;
+            }
             S.ShowWindows.Remove(this);
         }
     }

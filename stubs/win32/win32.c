@@ -3,10 +3,17 @@
  * It is not Windows: it keeps a table of top-level windows in z-order and answers the
  * calls that the agent and the PowerPoint stand-in make, so that their code runs unchanged.
  * Built twice from this file, as libuser32.so and libole32.so, where Mono finds them.
+ * It also stands in for a clicker: when WIN32_STANDIN_KEYBOARD names a file or FIFO, a thread reads
+ * one virtual-key code a line from it and sends each through the low-level keyboard hooks, and a
+ * key-down that no hook swallows on to the foreground window's procedure.
  */
 #include <pthread.h>
 #include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
+#include <time.h>
+#include <unistd.h>
 
 typedef void *HWND;
 typedef uint16_t WCHAR;
@@ -22,6 +29,8 @@ typedef struct {
 } WNDCLASSW;
 
 typedef struct { int32_t left, top, right, bottom; } RECT;
+typedef intptr_t (*HOOKPROC)(int, uintptr_t, intptr_t);
+typedef struct { uint32_t vkCode, scanCode, flags, time; uintptr_t dwExtraInfo; } KBDLLHOOKSTRUCT;
 
 #define MAX_CLASSES 64
 #define MAX_WINDOWS 4096
@@ -41,6 +50,10 @@ typedef struct { int32_t left, top, right, bottom; } RECT;
 #define GW_HWNDFIRST 0
 #define GW_HWNDNEXT 2
 #define GW_HWNDPREV 3
+#define WH_KEYBOARD_LL 13
+#define WM_KEYDOWN 0x100
+#define WM_KEYUP 0x101
+#define MAX_HOOKS 16
 
 typedef struct { WCHAR name[CLASS_LEN]; WNDPROC proc; } Class;
 
@@ -60,6 +73,8 @@ static int window_count;
 static int zorder[MAX_WINDOWS]; /* indexes into windows[], front first; live windows only */
 static int z_count;
 static intptr_t foreground;
+static HOOKPROC hooks[MAX_HOOKS]; /* index + 1 is the hook's handle */
+static int keyboard_started;
 
 static void wcopy(WCHAR *dst, const WCHAR *src)
 {
@@ -298,5 +313,83 @@ int32_t CoRegisterMessageFilter(IUnknown *filter, IUnknown **previous)
     else if (message_filter) message_filter->vtbl->release(message_filter);
     message_filter = filter;
     pthread_mutex_unlock(&lock);
+    return 0;
+}
+
+/* Sends one key through the hooks, newest first; zero from a hook passes the key on. */
+static int through_hooks(uintptr_t message, KBDLLHOOKSTRUCT *key)
+{
+    HOOKPROC chain[MAX_HOOKS];
+    int n = 0;
+    pthread_mutex_lock(&lock);
+    for (int i = MAX_HOOKS - 1; i >= 0; i--) if (hooks[i]) chain[n++] = hooks[i];
+    pthread_mutex_unlock(&lock);
+    for (int i = 0; i < n; i++) if (chain[i](0, message, (intptr_t)key) != 0) return 1;
+    return 0;
+}
+
+static void press(uint32_t vk)
+{
+    KBDLLHOOKSTRUCT key = { vk, 0, 0, (uint32_t)time(NULL), 0 };
+    if (!through_hooks(WM_KEYDOWN, &key)) {
+        WNDPROC proc = 0;
+        intptr_t target = 0;
+        pthread_mutex_lock(&lock);
+        int w = foreground ? live((HWND)foreground) : -1;
+        if (w >= 0) { proc = windows[w].proc; target = windows[w].handle; }
+        pthread_mutex_unlock(&lock);
+        if (proc) proc((HWND)target, WM_KEYDOWN, vk, 0);
+    }
+    key.flags = 0x80; /* LLKHF_UP */
+    through_hooks(WM_KEYUP, &key);
+}
+
+/* The clicker: follows the file like tail -f, one virtual-key code (decimal or 0x hex) a line. */
+static void *keyboard(void *path)
+{
+    FILE *in = fopen((const char *)path, "r");
+    char line[64];
+    if (!in) return 0;
+    for (;;) {
+        if (fgets(line, sizeof line, in)) {
+            long vk = strtol(line, 0, 0);
+            if (vk > 0 && vk < 256) press((uint32_t)vk);
+        } else {
+            clearerr(in);
+            usleep(20000);
+        }
+    }
+    return 0;
+}
+
+intptr_t SetWindowsHookExW(int id, HOOKPROC proc, void *module, uint32_t thread)
+{
+    (void)module; (void)thread;
+    intptr_t handle = 0;
+    pthread_mutex_lock(&lock);
+    for (int i = 0; id == WH_KEYBOARD_LL && proc && i < MAX_HOOKS && !handle; i++)
+        if (!hooks[i]) { hooks[i] = proc; handle = i + 1; }
+    const char *path = getenv("WIN32_STANDIN_KEYBOARD");
+    if (handle && path && *path && !keyboard_started) {
+        pthread_t reader;
+        keyboard_started = pthread_create(&reader, 0, keyboard, strdup(path)) == 0;
+        if (keyboard_started) pthread_detach(reader);
+    }
+    pthread_mutex_unlock(&lock);
+    return handle;
+}
+
+int UnhookWindowsHookEx(intptr_t hook)
+{
+    pthread_mutex_lock(&lock);
+    int ok = hook >= 1 && hook <= MAX_HOOKS && hooks[hook - 1];
+    if (ok) hooks[hook - 1] = 0;
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
+
+intptr_t CallNextHookEx(intptr_t hook, int code, uintptr_t wParam, intptr_t lParam)
+{
+    (void)hook; (void)code; (void)wParam; (void)lParam;
     return 0;
 }
