@@ -40,7 +40,10 @@ namespace PptWinAgent.Tests
             var events = _agent.Send("PREFLIGHT");
             var info = Result(events, "PREFLIGHT_RESULT");
             Assert.True((bool)Ack(events)["ok"]);
-            Assert.IsType<bool>(info["comAvailable"]);
+            // The PowerPoint stand-in sits beside the agent in the test output.
+            Assert.True((bool)info["comAvailable"]);
+            Assert.Equal("16.0", info["officeVersion"]);
+            Assert.Equal(1, Convert.ToInt32(info["powerPointProcessCount"]));
             Assert.False((bool)info["wpsDetected"]);
             var screens = (IList)info["screens"];
             Assert.NotEmpty(screens);
