@@ -177,9 +177,10 @@ namespace PptWinAgent.Tests
         public void MediaToggleActsOnlyOnASlideWithMedia()
         {
             _host.StartShow();
+            Assert.False((bool)_host.Await("SLIDE_CHANGED")["hasMediaOnSlide"]);
             Assert.False(_host.Run(c => c.MediaToggle()));
             _host.Run(c => c.GotoSlide(2));
-            Assert.True(_host.Await("SLIDE_CHANGED", 5) != null && (bool)_host.Await("SLIDE_CHANGED")["hasMediaOnSlide"]);
+            Assert.True((bool)_host.Await("SLIDE_CHANGED")["hasMediaOnSlide"]);
             Assert.True(_host.Run(c => c.MediaToggle()));
             Assert.True(_host.Run(c => c.MediaToggle()));
             _host.Run(c => c.StopShow(""));

@@ -117,7 +117,8 @@ namespace PptWinAgent.Tests
         {
             var until = DateTime.UtcNow.AddSeconds(seconds);
             Dictionary<string, object> ev;
-            while (_events.TryTake(out ev, until - DateTime.UtcNow > TimeSpan.Zero ? until - DateTime.UtcNow : TimeSpan.Zero))
+            TimeSpan left;
+            while (_events.TryTake(out ev, (left = until - DateTime.UtcNow) > TimeSpan.Zero ? left : TimeSpan.Zero))
             {
                 if ((string)ev["event"] == name) return (Dictionary<string, object>)ev["payload"];
             }

@@ -174,7 +174,6 @@ HWND CreateWindowExW(uint32_t exStyle, const WCHAR *className, const WCHAR *wind
         w->visible = (style & WS_VISIBLE) != 0;
         w->topmost = (exStyle & WS_EX_TOPMOST) != 0;
         w->alive = w->ours = 1;
-        z_insert(window_count, 0);
         z_front(window_count);
         foreground = w->handle;
         result = (HWND)w->handle;
