@@ -27,13 +27,20 @@ namespace PptWinAgent
             var clicker = new ClickerHook(controller, dispatcher);
             clicker.Install();
 
+            var handled = new AutoResetEvent(false);
             var reader = new Thread(() =>
             {
                 string line;
                 while ((line = stdin.ReadLine()) != null)
                 {
+                    // One line at a time: under Mono, posts made while the UI thread is busy can run out of order.
                     string captured = line;
-                    dispatcher.Post(() => HandleLine(captured, controller, license));
+                    dispatcher.Post(() =>
+                    {
+                        try { HandleLine(captured, controller, license); }
+                        finally { handled.Set(); }
+                    });
+                    handled.WaitOne();
                 }
                 dispatcher.Post(Application.ExitThread);
             });

@@ -348,16 +348,25 @@ static void *keyboard(void *path)
 {
     FILE *in = fopen((const char *)path, "r");
     char line[64];
-    if (!in) return 0;
+    if (!in) { free(path); return 0; }
     for (;;) {
         if (fgets(line, sizeof line, in)) {
             long vk = strtol(line, 0, 0);
             if (vk > 0 && vk < 256) press((uint32_t)vk);
         } else {
+            /* Once no hook is left (the program removed its own at exit), the clicker ends. */
+            pthread_mutex_lock(&lock);
+            int any = 0;
+            for (int i = 0; i < MAX_HOOKS; i++) any |= hooks[i] != 0;
+            if (!any) keyboard_started = 0;
+            pthread_mutex_unlock(&lock);
+            if (!any) break;
             clearerr(in);
             usleep(20000);
         }
     }
+    fclose(in);
+    free(path);
     return 0;
 }
 
