@@ -89,15 +89,18 @@ namespace PptWinAgent
                 if (_currentPres != null)
                 {
                     try { filePath = Convert.ToString(_currentPres.GetType().InvokeMember("FullName", System.Reflection.BindingFlags.GetProperty, null, _currentPres, null)) ?? ""; } catch { }
+                    object slidesObj = null;
                     try
                     {
-                        object slidesObj = _currentPres.GetType().InvokeMember("Slides", System.Reflection.BindingFlags.GetProperty, null, _currentPres, null);
+                        slidesObj = _currentPres.GetType().InvokeMember("Slides", System.Reflection.BindingFlags.GetProperty, null, _currentPres, null);
                         totalSlides = (int)slidesObj.GetType().InvokeMember("Count", System.Reflection.BindingFlags.GetProperty, null, slidesObj, null);
                     }
                     catch { }
+                    finally { ReleaseComQuietly(ref slidesObj); }
+                    object ps = null;
                     try
                     {
-                        object ps = _currentPres.GetType().InvokeMember("PageSetup", System.Reflection.BindingFlags.GetProperty, null, _currentPres, null);
+                        ps = _currentPres.GetType().InvokeMember("PageSetup", System.Reflection.BindingFlags.GetProperty, null, _currentPres, null);
                         // The casts throw if the values are not floats; the catch keeps the 16:9
                         // default.
                         float wFt = (float)ps.GetType().InvokeMember("SlideWidth", System.Reflection.BindingFlags.GetProperty, null, ps, null);
@@ -105,6 +108,7 @@ namespace PptWinAgent
                         ratio = ClassifyAspectRatio(wFt, hFt);
                     }
                     catch { }
+                    finally { ReleaseComQuietly(ref ps); }
                 }
                 _totalSlides = totalSlides;
                 _lastVisibleSlideIndex = ComputeLastVisibleSlideIndex(_currentPres, _totalSlides);
