@@ -15,7 +15,7 @@ namespace PptWinAgent
             try
             {
                 // Open(filePath, ReadOnly=msoTrue=-1, Untitled=msoFalse=0, WithWindow=msoFalse=0)
-                return ((dynamic)_pptApp).Presentations.Open(filePath, -1, 0, 0);
+                return _pptApp.Presentations.Open(filePath, -1, 0, 0);
             }
             catch (COMException ex)
             {

@@ -33,7 +33,7 @@ namespace PptWinAgent
                                     continue;
                                 if ((int)sh.TextFrame.HasText != -1)
                                     continue;
-                                string part = (string)Convert.ToString(sh.TextFrame.TextRange.Text);
+                                string part = Convert.ToString(sh.TextFrame.TextRange.Text);
                                 if (!string.IsNullOrWhiteSpace(part))
                                 {
                                     if (sb.Length > 0)

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 
@@ -82,7 +80,7 @@ namespace PptWinAgent
                             // because it no longer sits next to the new data.
                             if (entry.Length > 512L * 1024L * 1024L && inp.CanSeek)
                             {
-                                var skipTo = Math.Max((long)total, entry.Length - 4L * 1024L * 1024L);
+                                var skipTo = Math.Max(total, entry.Length - 4L * 1024L * 1024L);
                                 inp.Seek(skipTo, SeekOrigin.Begin);
                                 tail = 0;
                             }
@@ -307,10 +305,10 @@ namespace PptWinAgent
                                             continue;
                                         }
 
-                                        var @typeface = node.Attributes["typeface"];
-                                        if (@typeface != null && !string.IsNullOrEmpty(@typeface.Value) && !@typeface.Value.StartsWith("+"))
+                                        var typeface = node.Attributes["typeface"];
+                                        if (typeface != null && !string.IsNullOrEmpty(typeface.Value) && !typeface.Value.StartsWith("+"))
                                         {
-                                            embeddedFonts.Add(@typeface.Value);
+                                            embeddedFonts.Add(typeface.Value);
                                         }
                                     }
                                 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 
 namespace PptWinAgent
 {
@@ -10,7 +9,7 @@ namespace PptWinAgent
         /// <summary>
         /// 体检：连接启动 PPT COM，导出幻灯/页面缩略图，覆盖检测各类风险资产。
         /// </summary>
-        public System.Collections.Generic.Dictionary<string,object> InspectPpt(string filePath, string exportThumbsDir, string correlationId)
+        public Dictionary<string,object> InspectPpt(string filePath, string exportThumbsDir, string correlationId)
         {
             ValidateLocalFile(filePath);
             if (_isShowing)
@@ -25,7 +24,7 @@ namespace PptWinAgent
             // unlike the normal report it has no slideTexts key.
             if (encrypted)
             {
-                return new System.Collections.Generic.Dictionary<string,object>
+                return new Dictionary<string,object>
                 {
                     {"filePath", filePath},
                     {"fileFormat", fileFormat},
@@ -33,19 +32,19 @@ namespace PptWinAgent
                     {"hasMacros", false},
                     {"aspectRatio", "16:9"},
                     {"slideCount", 0},
-                    {"slideSizePx", new System.Collections.Generic.Dictionary<string,object>{{"w",0},{"h",0}}},
-                    {"missingFonts", new System.Collections.Generic.List<string>()},
+                    {"slideSizePx", new Dictionary<string,object>{{"w",0},{"h",0}}},
+                    {"missingFonts", new List<string>()},
                     {"mediaCount", 0},
-                    {"linkedMediaMissing", new System.Collections.Generic.List<string>()},
-                    {"videoCodecWarnings", new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,object>>()},
-                    {"notes", new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,object>>()}
+                    {"linkedMediaMissing", new List<string>()},
+                    {"videoCodecWarnings", new List<Dictionary<string,object>>()},
+                    {"notes", new List<Dictionary<string,object>>()}
                 };
             }
 
             bool hasMacros;
             List<string> missingFonts;
             List<string> linkedMissing;
-            List<System.Collections.Generic.Dictionary<string,object>> videoWarnings;
+            List<Dictionary<string,object>> videoWarnings;
             InspectOoxmlStatic(filePath, out hasMacros, out missingFonts, out linkedMissing, out videoWarnings);
 
             // 体检尽量静默打开。
@@ -67,8 +66,8 @@ namespace PptWinAgent
                 if (!string.IsNullOrEmpty(exportThumbsDir)) Directory.CreateDirectory(exportThumbsDir);
 
                 int mediaScan = 0;
-                var notes = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
-                var slideTexts = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+                var notes = new List<Dictionary<string, object>>();
+                var slideTexts = new List<Dictionary<string, object>>();
                 // COM slide indexes start at 1. The same index is used in the thumbnail file names
                 // and in the report entries.
                 for (int i = 1; i <= n; i++)
@@ -79,7 +78,7 @@ namespace PptWinAgent
                     try
                     {
                         string noteText = ExtractSlideNotes(slide);
-                        notes.Add(new System.Collections.Generic.Dictionary<string, object>
+                        notes.Add(new Dictionary<string, object>
                         {
                             {"index", i},
                             {"text", noteText}
@@ -89,7 +88,7 @@ namespace PptWinAgent
                         // left out.
                         if (!string.IsNullOrEmpty(visible))
                         {
-                            slideTexts.Add(new System.Collections.Generic.Dictionary<string, object>
+                            slideTexts.Add(new Dictionary<string, object>
                             {
                                 {"index", i},
                                 {"text", visible}
@@ -104,7 +103,7 @@ namespace PptWinAgent
                             // when thumbnails are being exported.
                             if (i == n || (i % 5) == 0)
                             {
-                                JsonCodec.WriteEvent("INSPECT_PROGRESS", new System.Collections.Generic.Dictionary<string, object>
+                                JsonCodec.WriteEvent("INSPECT_PROGRESS", new Dictionary<string, object>
                                 {
                                     {"filePath", filePath},
                                     {"done", i},
@@ -118,13 +117,13 @@ namespace PptWinAgent
 
                 // Converts points to 96-DPI pixels by multiplying by 96/72. For example, 960x540
                 // points becomes 1280x720 pixels.
-                var slideSizePx = new System.Collections.Generic.Dictionary<string,object>
+                var slideSizePx = new Dictionary<string,object>
                 {
                     {"w", (int)Math.Round(w * 96.0 / 72.0)},
                     {"h", (int)Math.Round(h * 96.0 / 72.0)}
                 };
 
-                return new System.Collections.Generic.Dictionary<string,object>
+                return new Dictionary<string,object>
                 {
                     {"filePath", filePath},
                     {"fileFormat", fileFormat},

@@ -1,16 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Management;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Drawing.Imaging;
-using Microsoft.CSharp.RuntimeBinder;
 
 namespace PptWinAgent
 {
@@ -21,7 +13,7 @@ namespace PptWinAgent
         /// "reattached" is true only on success, otherwise "reason" (and sometimes "detail") say
         /// why.
         /// </summary>
-        public Dictionary<string, object> ReattachShow(string displayDeviceName = "", System.Drawing.Rectangle? previewBoundsPx = null, IntPtr backdropHwnd = default(IntPtr), IntPtr hudHwnd = default(IntPtr))
+        public Dictionary<string, object> ReattachShow(string displayDeviceName = "", Rectangle? previewBoundsPx = null, IntPtr backdropHwnd = default(IntPtr), IntPtr hudHwnd = default(IntPtr))
         {
             var result = new Dictionary<string, object>();
             result["ok"] = true;
@@ -57,18 +49,18 @@ namespace PptWinAgent
             object pres = null;
             try
             {
-                string appVer = _pptApp == null ? null : Convert.ToString(_pptApp.GetType().InvokeMember("Version", System.Reflection.BindingFlags.GetProperty, null, _pptApp, null));
+                string appVer = _pptApp == null ? null : Convert.ToString(_pptApp.GetType().InvokeMember("Version", BindingFlags.GetProperty, null, _pptApp, null));
                 _pptAliveCached = !string.IsNullOrEmpty(appVer);
-                sw = _pptApp.GetType().InvokeMember("SlideShowWindows", System.Reflection.BindingFlags.GetProperty, null, _pptApp, null);
-                int swCount = (int)sw.GetType().InvokeMember("Count", System.Reflection.BindingFlags.GetProperty, null, sw, null);
+                sw = _pptApp.GetType().InvokeMember("SlideShowWindows", BindingFlags.GetProperty, null, _pptApp, null);
+                int swCount = (int)sw.GetType().InvokeMember("Count", BindingFlags.GetProperty, null, sw, null);
                 if (swCount <= 0)
                 {
                     result["reason"] = "NO_ACTIVE_SLIDESHOW";
                     return result;
                 }
                 // COM collections are 1-based; only the first slideshow window is used.
-                view = sw.GetType().InvokeMember("Item", System.Reflection.BindingFlags.GetProperty, null, sw, new object[] { 1 });
-                try { pres = view.GetType().InvokeMember("Presentation", System.Reflection.BindingFlags.GetProperty, null, view, null); } catch { }
+                view = sw.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, sw, new object[] { 1 });
+                try { pres = view.GetType().InvokeMember("Presentation", BindingFlags.GetProperty, null, view, null); } catch { }
                 // Polling stays stopped while the show and presentation references are replaced
                 // and its counters reset; it starts again after the stage is arranged.
                 _pollTimer.Stop();
@@ -88,23 +80,23 @@ namespace PptWinAgent
                 string ratio = "16:9";
                 if (_currentPres != null)
                 {
-                    try { filePath = Convert.ToString(_currentPres.GetType().InvokeMember("FullName", System.Reflection.BindingFlags.GetProperty, null, _currentPres, null)) ?? ""; } catch { }
+                    try { filePath = Convert.ToString(_currentPres.GetType().InvokeMember("FullName", BindingFlags.GetProperty, null, _currentPres, null)) ?? ""; } catch { }
                     object slidesObj = null;
                     try
                     {
-                        slidesObj = _currentPres.GetType().InvokeMember("Slides", System.Reflection.BindingFlags.GetProperty, null, _currentPres, null);
-                        totalSlides = (int)slidesObj.GetType().InvokeMember("Count", System.Reflection.BindingFlags.GetProperty, null, slidesObj, null);
+                        slidesObj = _currentPres.GetType().InvokeMember("Slides", BindingFlags.GetProperty, null, _currentPres, null);
+                        totalSlides = (int)slidesObj.GetType().InvokeMember("Count", BindingFlags.GetProperty, null, slidesObj, null);
                     }
                     catch { }
                     finally { ReleaseComQuietly(ref slidesObj); }
                     object ps = null;
                     try
                     {
-                        ps = _currentPres.GetType().InvokeMember("PageSetup", System.Reflection.BindingFlags.GetProperty, null, _currentPres, null);
+                        ps = _currentPres.GetType().InvokeMember("PageSetup", BindingFlags.GetProperty, null, _currentPres, null);
                         // The casts throw if the values are not floats; the catch keeps the 16:9
                         // default.
-                        float wFt = (float)ps.GetType().InvokeMember("SlideWidth", System.Reflection.BindingFlags.GetProperty, null, ps, null);
-                        float hFt = (float)ps.GetType().InvokeMember("SlideHeight", System.Reflection.BindingFlags.GetProperty, null, ps, null);
+                        float wFt = (float)ps.GetType().InvokeMember("SlideWidth", BindingFlags.GetProperty, null, ps, null);
+                        float hFt = (float)ps.GetType().InvokeMember("SlideHeight", BindingFlags.GetProperty, null, ps, null);
                         ratio = ClassifyAspectRatio(wFt, hFt);
                     }
                     catch { }
@@ -136,7 +128,7 @@ namespace PptWinAgent
                     }
                     else
                     {
-                        System.Drawing.Rectangle live;
+                        Rectangle live;
                         // If no screen resolves, keep the show's current bounds. If that lookup
                         // also fails, the previous pin bounds stay in use.
                         if (SystemGuard.TryGetWindowBounds(_activeShowHwnd, out live)) _activePinBounds = live;
@@ -159,15 +151,15 @@ namespace PptWinAgent
                 object slide = null, slideObj = null;
                 try
                 {
-                    slide = _showWindow.GetType().InvokeMember("View", System.Reflection.BindingFlags.GetProperty, null, _showWindow, null);
-                    liveSlide = (int)slide.GetType().InvokeMember("CurrentShowPosition", System.Reflection.BindingFlags.GetProperty, null, slide, null);
+                    slide = _showWindow.GetType().InvokeMember("View", BindingFlags.GetProperty, null, _showWindow, null);
+                    liveSlide = (int)slide.GetType().InvokeMember("CurrentShowPosition", BindingFlags.GetProperty, null, slide, null);
                     // Show position and slide index can differ; the show position is kept if the
                     // slide lookup fails.
                     liveSlideIndex = liveSlide;
                     try
                     {
-                        slideObj = slide.GetType().InvokeMember("Slide", System.Reflection.BindingFlags.GetProperty, null, slide, null);
-                        if (slideObj != null) liveSlideIndex = (int)slideObj.GetType().InvokeMember("SlideIndex", System.Reflection.BindingFlags.GetProperty, null, slideObj, null);
+                        slideObj = slide.GetType().InvokeMember("Slide", BindingFlags.GetProperty, null, slide, null);
+                        if (slideObj != null) liveSlideIndex = (int)slideObj.GetType().InvokeMember("SlideIndex", BindingFlags.GetProperty, null, slideObj, null);
                     }
                     catch { }
                 }

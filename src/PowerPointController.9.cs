@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Forms;
 using System.Drawing;
 
 namespace PptWinAgent {
@@ -11,7 +10,7 @@ namespace PptWinAgent {
         public bool MediaToggle() {
             EnsureActiveShow();
 
-            object view = ((dynamic)_showWindow).View;
+            object view = _showWindow.View;
             try {
                 object currentSlide = ((dynamic)view).Slide;
                 try {
@@ -87,7 +86,7 @@ namespace PptWinAgent {
                 // reference is still released.
                 if (!skipViewExit) {
                     try {
-                        ((dynamic)_showWindow).View.Exit();
+                        _showWindow.View.Exit();
                     } catch {
                         // Best-effort: window might already be closed / PPT severed
                     }
@@ -115,7 +114,7 @@ namespace PptWinAgent {
         // reason CRASH. COM cleanup is left to CleanupAfterForceKill.
         public int ForceKillImmediate() {
             // Bump the kill generation first so an in-flight poll can notice.
-            System.Threading.Interlocked.Increment(ref _killGeneration);
+            Interlocked.Increment(ref _killGeneration);
 
             // Claiming the showing state before the kill means that a racing StopShow sees false
             // and does not emit a second SHOW_ENDED.

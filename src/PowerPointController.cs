@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
 
 namespace PptWinAgent
 {

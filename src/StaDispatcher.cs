@@ -1,20 +1,6 @@
 using System;
-using System.Collections.Concurrent;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Management;
-using Color = System.Drawing.Color;
-using Path = System.IO.Path;
-using Image = System.Drawing.Image;
-using File = System.IO.File;
-using Directory = System.IO.Directory;
 
 namespace PptWinAgent
 {
