@@ -14,8 +14,8 @@ namespace PptWinAgent
             string msg;
             try
             {
-                // Open(filePath, ReadOnly=msoTrue=-1, Untitled=msoFalse=0, WithWindow=msoFalse=0)
-                return _pptApp.Presentations.Open(filePath, -1, 0, 0);
+                // Open(FileName, ReadOnly, Untitled, WithWindow)
+                return _pptApp.Presentations.Open(filePath, MsoTrue, MsoFalse, MsoFalse);
             }
             catch (COMException ex)
             {
@@ -95,11 +95,11 @@ namespace PptWinAgent
                                 catch { }
                                 if (isBody)
                                 {
-                                    // -1 is msoTrue. The first body placeholder that has text
+                                    // The first body placeholder that has text
                                     // wins, and the finally blocks still release every COM object
                                     // on return.
-                                    if ((int)((dynamic)notesShape).HasTextFrame == -1
-                                        && (int)((dynamic)notesShape).TextFrame.HasText == -1)
+                                    if ((int)((dynamic)notesShape).HasTextFrame == MsoTrue
+                                        && (int)((dynamic)notesShape).TextFrame.HasText == MsoTrue)
                                     {
                                         string text = Convert.ToString(((dynamic)notesShape).TextFrame.TextRange.Text);
                                         return text ?? "";

@@ -27,11 +27,11 @@ namespace PptWinAgent
                         {
                             try
                             {
-                                // The Office tri-state uses -1 for true, so a shape is read only
-                                // when each flag is exactly -1.
-                                if ((int)sh.HasTextFrame != -1)
+                                // The Office tri-state uses MsoTrue for true, so a shape is read
+                                // only when each flag is exactly MsoTrue.
+                                if ((int)sh.HasTextFrame != MsoTrue)
                                     continue;
-                                if ((int)sh.TextFrame.HasText != -1)
+                                if ((int)sh.TextFrame.HasText != MsoTrue)
                                     continue;
                                 string part = Convert.ToString(sh.TextFrame.TextRange.Text);
                                 if (!string.IsNullOrWhiteSpace(part))

@@ -52,7 +52,7 @@ namespace PptWinAgent
             dynamic objPres = null;
             try
             {
-            objPres = OpenPresentationSilent(filePath);
+                objPres = OpenPresentationSilent(filePath);
                 int n = (int)objPres.Slides.Count;
                 float w = (float)objPres.PageSetup.SlideWidth;
                 float h = (float)objPres.PageSetup.SlideHeight;

@@ -74,9 +74,9 @@ namespace PptWinAgent
                     {
                         item = ((dynamic)slidesCollection)[i];
                         trans = ((dynamic)item).SlideShowTransition;
-                        // Hidden of -1 is msoTrue; any other value counts as visible, so the first
-                        // such slide from the end is returned.
-                        if ((int)((dynamic)trans).Hidden != -1) return i;
+                        // Hidden is MsoTrue only on a hidden slide; any other value counts as
+                        // visible, so the first such slide from the end is returned.
+                        if ((int)((dynamic)trans).Hidden != MsoTrue) return i;
                     }
                     catch { return i; }
                     finally

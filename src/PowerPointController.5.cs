@@ -83,9 +83,9 @@ namespace PptWinAgent
                 dynamic settings = _currentPres.SlideShowSettings;
                 try
                 {
-                    settings.ShowType = 1;
-                    settings.ShowPresenterView = 0;
-                    settings.LoopUntilStopped = 0;
+                    settings.ShowType = PpShowTypeSpeaker;
+                    settings.ShowPresenterView = MsoFalse;
+                    settings.LoopUntilStopped = MsoFalse;
                     settings.RangeType = 1;
                     _showWindow = settings.Run();
                 }

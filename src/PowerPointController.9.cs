@@ -70,7 +70,7 @@ namespace PptWinAgent {
 
             // Clear state
             _activeFilePath = null;
-            _activeShowHwnd = IntPtr.Zero; // v6.6: Reset cached HWND
+            _activeShowHwnd = IntPtr.Zero; // Reset cached HWND
             _activePinBounds = Rectangle.Empty;
             _activePinTopmost = false;
             _lastVisibleSlideIndex = 0;

@@ -87,7 +87,6 @@ namespace PptWinAgent
             }
         }
 
-        private CancellationTokenSource _pollCts;
         private IntPtr _activeShowHwnd = IntPtr.Zero;
         private Rectangle _activePinBounds = Rectangle.Empty;
         private IntPtr _backdropHwnd = IntPtr.Zero;
