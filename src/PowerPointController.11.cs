@@ -76,9 +76,9 @@ namespace PptWinAgent
                     object shapes = ((dynamic)notesPage).Shapes;
                     try
                     {
-                        int filled = (int)((dynamic)shapes).Count;
+                        int shapeCount = (int)((dynamic)shapes).Count;
                         // COM collections are 1-based.
-                        for (int i = 1; i <= filled; i++)
+                        for (int i = 1; i <= shapeCount; i++)
                         {
                             object notesShape = ((dynamic)shapes)[i];
                             try

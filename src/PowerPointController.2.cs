@@ -30,7 +30,7 @@ namespace PptWinAgent
             }
 
             var qtSig = false;
-            var hasHev = false;
+            var hasHevc = false;
             var hasAv1 = false;
             var hasVp9 = false;
             var hasProRes = false;
@@ -53,17 +53,17 @@ namespace PptWinAgent
                     }
 
                     qtSig = ContainsAsciiToken(buf, total, "ftypqt");
-                    ScanMp4CodecTokens(buf, total, ref hasHev, ref hasProRes, ref hasAv1, ref hasVp9);
+                    ScanMp4CodecTokens(buf, total, ref hasHevc, ref hasProRes, ref hasAv1, ref hasVp9);
 
                     // The whole entry is streamed only when the head shows no codec token, and
                     // only for MP4-family extensions. Other containers are judged by extension
                     // alone.
-                    if (!hasHev && !hasAv1 && !hasVp9 && !hasProRes)
+                    if (!hasHevc && !hasAv1 && !hasVp9 && !hasProRes)
                     {
                         var isMp4Family = ext == ".mp4" || ext == ".mov" || ext == ".m4v";
                         if (isMp4Family)
                         {
-                            var loop = new byte[262144];
+                            var chunk = new byte[262144];
                             // Sized for 8 carried-over bytes plus one full 256 KiB read, so a
                             // token split across two reads can still be matched.
                             var keep = new byte[262144 + 8];
@@ -86,20 +86,20 @@ namespace PptWinAgent
                             }
 
                             var streamed = (long)total;
-                            int read2;
-                            while ((read2 = inp.Read(loop, 0, loop.Length)) > 0)
+                            int read;
+                            while ((read = inp.Read(chunk, 0, chunk.Length)) > 0)
                             {
-                                Buffer.BlockCopy(loop, 0, keep, tail, read2);
-                                var span = tail + read2;
-                                ScanMp4CodecTokens(keep, span, ref hasHev, ref hasProRes, ref hasAv1, ref hasVp9);
-                                if (hasHev || hasAv1 || hasVp9 || hasProRes)
+                                Buffer.BlockCopy(chunk, 0, keep, tail, read);
+                                var span = tail + read;
+                                ScanMp4CodecTokens(keep, span, ref hasHevc, ref hasProRes, ref hasAv1, ref hasVp9);
+                                if (hasHevc || hasAv1 || hasVp9 || hasProRes)
                                 {
                                     break;
                                 }
 
                                 tail = Math.Min(8, span);
                                 Buffer.BlockCopy(keep, span - tail, keep, 0, tail);
-                                streamed += read2;
+                                streamed += read;
                                 // A non-seekable stream stops after 512 MiB in total, head
                                 // included. A seekable stream at or under that size is scanned to
                                 // the end.
@@ -129,7 +129,7 @@ namespace PptWinAgent
                 level = "ERROR";
                 advice = "Windows PowerPoint 无法原生解码 Apple ProRes 视频，极易黑屏无画面，请立刻转码为 H.264 MP4";
             }
-            else if (hasHev)
+            else if (hasHevc)
             {
                 codec = (ext == ".mov" || qtSig) ? "QuickTime / HEVC (H.265)" : "HEVC (H.265)";
                 level = "ERROR";

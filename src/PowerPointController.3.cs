@@ -65,7 +65,7 @@ namespace PptWinAgent
                 int thumbH = (w > 0 && h > 0) ? Math.Max(200, (int)Math.Round(thumbW * (h / w))) : 360;
                 if (!string.IsNullOrEmpty(exportThumbsDir)) Directory.CreateDirectory(exportThumbsDir);
 
-                int mediaScan = 0;
+                int mediaCount = 0;
                 var notes = new List<Dictionary<string, object>>();
                 var slideTexts = new List<Dictionary<string, object>>();
                 // COM slide indexes start at 1. The same index is used in the thumbnail file names
@@ -94,7 +94,7 @@ namespace PptWinAgent
                                 {"text", visible}
                             });
                         }
-                        if (SlideHasMedia(slide)) mediaScan++;
+                        if (SlideHasMedia(slide)) mediaCount++;
                         if (!string.IsNullOrEmpty(exportThumbsDir))
                         {
                             string outPath = Path.Combine(exportThumbsDir, i + ".jpg");
@@ -133,7 +133,7 @@ namespace PptWinAgent
                     {"slideCount", n},
                     {"slideSizePx", slideSizePx},
                     {"missingFonts", missingFonts},
-                    {"mediaCount", mediaScan},
+                    {"mediaCount", mediaCount},
                     {"linkedMediaMissing", linkedMissing},
                     {"videoCodecWarnings", videoWarnings},
                     {"notes", notes},

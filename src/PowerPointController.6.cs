@@ -44,34 +44,34 @@ namespace PptWinAgent
                     }
                 }
             }
-            object sw = null;
-            object view = null;
+            object showWindows = null;
+            object showWindow = null;
             object pres = null;
             try
             {
                 string appVer = _pptApp == null ? null : Convert.ToString(_pptApp.GetType().InvokeMember("Version", BindingFlags.GetProperty, null, _pptApp, null));
                 _pptAliveCached = !string.IsNullOrEmpty(appVer);
-                sw = _pptApp.GetType().InvokeMember("SlideShowWindows", BindingFlags.GetProperty, null, _pptApp, null);
-                int swCount = (int)sw.GetType().InvokeMember("Count", BindingFlags.GetProperty, null, sw, null);
-                if (swCount <= 0)
+                showWindows = _pptApp.GetType().InvokeMember("SlideShowWindows", BindingFlags.GetProperty, null, _pptApp, null);
+                int showWindowCount = (int)showWindows.GetType().InvokeMember("Count", BindingFlags.GetProperty, null, showWindows, null);
+                if (showWindowCount <= 0)
                 {
                     result["reason"] = "NO_ACTIVE_SLIDESHOW";
                     return result;
                 }
                 // COM collections are 1-based; only the first slideshow window is used.
-                view = sw.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, sw, new object[] { 1 });
-                try { pres = view.GetType().InvokeMember("Presentation", BindingFlags.GetProperty, null, view, null); } catch { }
+                showWindow = showWindows.GetType().InvokeMember("Item", BindingFlags.GetProperty, null, showWindows, new object[] { 1 });
+                try { pres = showWindow.GetType().InvokeMember("Presentation", BindingFlags.GetProperty, null, showWindow, null); } catch { }
                 // Polling stays stopped while the show and presentation references are replaced
                 // and its counters reset; it starts again after the stage is arranged.
                 _pollTimer.Stop();
                 // Release the old reference only when it is a different object, so the one being
                 // kept is never released.
-                if (_showWindow != null && !ReferenceEquals(_showWindow, view)) ReleaseComQuietly(ref _showWindow);
+                if (_showWindow != null && !ReferenceEquals(_showWindow, showWindow)) ReleaseComQuietly(ref _showWindow);
                 if (_currentPres != null && !ReferenceEquals(_currentPres, pres)) ReleaseComQuietly(ref _currentPres);
-                _showWindow = view;
+                _showWindow = showWindow;
                 // Clear the local so the finally block does not release the object the field now
                 // owns.
-                view = null;
+                showWindow = null;
                 _currentPres = pres;
                 // Same handoff for the presentation, which may still be null if its lookup failed.
                 pres = null;
@@ -89,18 +89,18 @@ namespace PptWinAgent
                     }
                     catch { }
                     finally { ReleaseComQuietly(ref slidesObj); }
-                    object ps = null;
+                    object pageSetup = null;
                     try
                     {
-                        ps = _currentPres.GetType().InvokeMember("PageSetup", BindingFlags.GetProperty, null, _currentPres, null);
+                        pageSetup = _currentPres.GetType().InvokeMember("PageSetup", BindingFlags.GetProperty, null, _currentPres, null);
                         // The casts throw if the values are not floats; the catch keeps the 16:9
                         // default.
-                        float wFt = (float)ps.GetType().InvokeMember("SlideWidth", BindingFlags.GetProperty, null, ps, null);
-                        float hFt = (float)ps.GetType().InvokeMember("SlideHeight", BindingFlags.GetProperty, null, ps, null);
-                        ratio = ClassifyAspectRatio(wFt, hFt);
+                        float slideW = (float)pageSetup.GetType().InvokeMember("SlideWidth", BindingFlags.GetProperty, null, pageSetup, null);
+                        float slideH = (float)pageSetup.GetType().InvokeMember("SlideHeight", BindingFlags.GetProperty, null, pageSetup, null);
+                        ratio = ClassifyAspectRatio(slideW, slideH);
                     }
                     catch { }
-                    finally { ReleaseComQuietly(ref ps); }
+                    finally { ReleaseComQuietly(ref pageSetup); }
                 }
                 _totalSlides = totalSlides;
                 _lastVisibleSlideIndex = ComputeLastVisibleSlideIndex(_currentPres, _totalSlides);
@@ -128,10 +128,10 @@ namespace PptWinAgent
                     }
                     else
                     {
-                        Rectangle live;
+                        Rectangle showBounds;
                         // If no screen resolves, keep the show's current bounds. If that lookup
                         // also fails, the previous pin bounds stay in use.
-                        if (SystemGuard.TryGetWindowBounds(_activeShowHwnd, out live)) _activePinBounds = live;
+                        if (SystemGuard.TryGetWindowBounds(_activeShowHwnd, out showBounds)) _activePinBounds = showBounds;
                         // Topmost only when another screen is left free.
                         _activePinTopmost = Screen.AllScreens.Length > 1;
                     }
@@ -148,23 +148,23 @@ namespace PptWinAgent
                 _pollTimer.Start();
                 // Reported as 1 if the live view cannot be read.
                 int liveSlide = 1, liveSlideIndex = 1;
-                object slide = null, slideObj = null;
+                object liveView = null, slideObj = null;
                 try
                 {
-                    slide = _showWindow.GetType().InvokeMember("View", BindingFlags.GetProperty, null, _showWindow, null);
-                    liveSlide = (int)slide.GetType().InvokeMember("CurrentShowPosition", BindingFlags.GetProperty, null, slide, null);
+                    liveView = _showWindow.GetType().InvokeMember("View", BindingFlags.GetProperty, null, _showWindow, null);
+                    liveSlide = (int)liveView.GetType().InvokeMember("CurrentShowPosition", BindingFlags.GetProperty, null, liveView, null);
                     // Show position and slide index can differ; the show position is kept if the
                     // slide lookup fails.
                     liveSlideIndex = liveSlide;
                     try
                     {
-                        slideObj = slide.GetType().InvokeMember("Slide", BindingFlags.GetProperty, null, slide, null);
+                        slideObj = liveView.GetType().InvokeMember("Slide", BindingFlags.GetProperty, null, liveView, null);
                         if (slideObj != null) liveSlideIndex = (int)slideObj.GetType().InvokeMember("SlideIndex", BindingFlags.GetProperty, null, slideObj, null);
                     }
                     catch { }
                 }
                 catch { }
-                finally { ReleaseComQuietly(ref slideObj); ReleaseComQuietly(ref slide); }
+                finally { ReleaseComQuietly(ref slideObj); ReleaseComQuietly(ref liveView); }
                 result["reattached"] = true;
                 result["filePath"] = filePath;
                 result["currentSlide"] = liveSlide;
@@ -191,8 +191,8 @@ namespace PptWinAgent
             {
                 // Releases only references that were not handed over to fields.
                 ReleaseComQuietly(ref pres);
-                ReleaseComQuietly(ref view);
-                ReleaseComQuietly(ref sw);
+                ReleaseComQuietly(ref showWindow);
+                ReleaseComQuietly(ref showWindows);
             }
         }
     }

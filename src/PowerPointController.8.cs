@@ -9,34 +9,34 @@ namespace PptWinAgent {
             try {
                 int before = (int)view.CurrentShowPosition;
                 int slideIdx;
-                dynamic ss = null;
+                dynamic slide = null;
                 try {
                     // Slide can be unavailable, so the show position stands in for the slide
                     // index.
-                    ss = view.Slide;
-                    if (ss != null) {
-                        slideIdx = (int)ss.SlideIndex;
+                    slide = view.Slide;
+                    if (slide != null) {
+                        slideIdx = (int)slide.SlideIndex;
                     } else {
                         slideIdx = before;
                     }
-                } catch { slideIdx = before; } finally { ReleaseComQuietly(ref ss); }
+                } catch { slideIdx = before; } finally { ReleaseComQuietly(ref slide); }
                 // An unset last-visible index (zero or less) falls back to the deck size, so with
                 // 12 slides it is 12.
                 int lastVisible = _lastVisibleSlideIndex > 0 ? _lastVisibleSlideIndex : _totalSlides;
                 if (slideIdx >= lastVisible) {
-                    bool lastReported = true;
+                    bool lastReached = true;
                     try {
                         int click = (int)view.GetClickIndex();
                         int clickTotal = (int)view.GetClickCount();
                         // Pending click animations on the last slide still let Next play them. At
                         // click 1 of 3 this is not the end yet.
                         if (clickTotal > 0 && click < clickTotal) {
-                            lastReported = false;
+                            lastReached = false;
                         }
                     } catch {
-                        lastReported = true;
+                        lastReached = true;
                     }
-                    if (lastReported) {
+                    if (lastReached) {
                         var payload = new Dictionary<string, object>();
                         payload["currentSlide"] = before;
                         payload["slideIndex"] = slideIdx;

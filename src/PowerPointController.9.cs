@@ -22,20 +22,20 @@ namespace PptWinAgent {
                         try {
                             if ((int)((dynamic)shape).Type == MsoMedia) {
                                 int shapeId = (int)((dynamic)shape).Id;
-                                object mediaObj = ((dynamic)view).Player(shapeId);
+                                object player = ((dynamic)view).Player(shapeId);
                                 try {
-                                    int state = (int)((dynamic)mediaObj).State;
+                                    int state = (int)((dynamic)player).State;
                                     if (state == 0) {
-                                        ((dynamic)mediaObj).Pause();
+                                        ((dynamic)player).Pause();
                                     } else {
-                                        ((dynamic)mediaObj).Play();
+                                        ((dynamic)player).Play();
                                     }
                                     // Returning here still runs every enclosing finally, so the
                                     // player, shape, slide and view are all released. Only the
                                     // first media shape on the slide is toggled.
                                     return true;
                                 } finally {
-                                    ReleaseComQuietly(ref mediaObj);
+                                    ReleaseComQuietly(ref player);
                                 }
                             }
                         } finally {

@@ -334,14 +334,14 @@ namespace PptWinAgent
                         // For a 2 MiB file this reads bytes 0 to 524287.
                         int headScan = (int)Math.Min(fs.Length, 524288);
                         byte[] headBuf = new byte[headScan];
-                        int hr = 0;
-                        while (hr < headScan)
+                        int headRead = 0;
+                        while (headRead < headScan)
                         {
-                            int b = fs.Read(headBuf, hr, headScan - hr);
+                            int b = fs.Read(headBuf, headRead, headScan - headRead);
                             if (b <= 0) break;
-                            hr += b;
+                            headRead += b;
                         }
-                        if (HasLegacyPptEncryptionSignature(headBuf, hr)) return true;
+                        if (HasLegacyPptEncryptionSignature(headBuf, headRead)) return true;
 
                         if (fs.Length > headScan)
                         {
@@ -351,14 +351,14 @@ namespace PptWinAgent
                             int tailScan = (int)Math.Min(fs.Length - headScan, 262144);
                             fs.Position = fs.Length - tailScan;
                             byte[] tailBuf = new byte[tailScan];
-                            int tr = 0;
-                            while (tr < tailScan)
+                            int tailRead = 0;
+                            while (tailRead < tailScan)
                             {
-                                int b = fs.Read(tailBuf, tr, tailScan - tr);
+                                int b = fs.Read(tailBuf, tailRead, tailScan - tailRead);
                                 if (b <= 0) break;
-                                tr += b;
+                                tailRead += b;
                             }
-                            if (HasLegacyPptEncryptionSignature(tailBuf, tr)) return true;
+                            if (HasLegacyPptEncryptionSignature(tailBuf, tailRead)) return true;
                         }
                     }
                 }
