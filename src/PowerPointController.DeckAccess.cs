@@ -11,7 +11,6 @@ namespace PptWinAgent
     {
         private object OpenPresentationSilent(string filePath)
         {
-            string msg;
             try
             {
                 // Open(FileName, ReadOnly, Untitled, WithWindow)
@@ -20,7 +19,7 @@ namespace PptWinAgent
             catch (COMException ex)
             {
                 // PowerPoint 拒绝打开（密码或损坏）时映射为合同定义的错误码。
-                msg = ex.Message ?? "";
+                string msg = ex.Message ?? "";
                 // English or Chinese message text selects FILE_ENCRYPTED. Any other failure is
                 // reported as FILE_CORRUPT.
                 if (msg.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0
